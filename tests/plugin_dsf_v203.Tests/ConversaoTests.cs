@@ -86,14 +86,7 @@ namespace plugins.testes
         [Fact]
         public void TomadorNoExterior_SegueComNifEPaisDoComplemento()
         {
-            BeltaroEnviarLoteRpsEnvio lote = Documentos.Lote("11111111000111");
-            nfsetipos.tcInfDeclaracaoPrestacaoServico declaracao = lote.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
-            declaracao.Tomador.Endereco.Uf = "EX";
-            declaracao.Tomador.IdentificacaoTomador.CpfCnpj.Item = "NIF998877";
-            declaracao.Servico.ExigibilidadeISS = 4;
-            lote.ComplementoServicos[0].Servico.CodigoPais = "0249";
-
-            tcInfDeclaracaoPrestacaoServico convertida = plugin.ConverteEnviarLoteRpsEnvio(lote).LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
+            tcInfDeclaracaoPrestacaoServico convertida = plugin.ConverteEnviarLoteRpsEnvio(Documentos.LoteExterior("11111111000111")).LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
             Assert.Null(convertida.Tomador.IdentificacaoTomador);
             Assert.Equal("NIF998877", convertida.Tomador.NifTomador);
             Assert.Equal("0249", convertida.Servico.CodigoPais);

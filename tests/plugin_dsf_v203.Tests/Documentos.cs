@@ -14,6 +14,18 @@ namespace plugins.testes
             return (BeltaroEnviarLoteRpsEnvio)new XmlSerializer(typeof(BeltaroEnviarLoteRpsEnvio)).Deserialize(new StringReader(new plugin_dsf_v203().RemoverTodosNamespaces(xml)));
         }
 
+        // Tomador no exterior: Uf EX, identificado pelo NIF, exportação (exigibilidade 4) para o país do complemento
+        public static BeltaroEnviarLoteRpsEnvio LoteExterior(String cnpj)
+        {
+            BeltaroEnviarLoteRpsEnvio lote = Lote(cnpj);
+            nfsetipos.tcInfDeclaracaoPrestacaoServico declaracao = lote.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
+            declaracao.Tomador.Endereco.Uf = "EX";
+            declaracao.Tomador.IdentificacaoTomador.CpfCnpj.Item = "NIF998877";
+            declaracao.Servico.ExigibilidadeISS = 4;
+            lote.ComplementoServicos[0].Servico.CodigoPais = "0249";
+            return lote;
+        }
+
         public static String Xml(object documento)
         {
             StringWriter sw = new StringWriter();

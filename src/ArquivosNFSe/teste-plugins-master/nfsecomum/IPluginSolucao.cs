@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography.X509Certificates;
 
 namespace nfsecomum
 {
@@ -7,5 +8,12 @@ namespace nfsecomum
     {
         void Versao(ref String versao);
         void RetornaURLs(ref String producao, ref String homologacao);
+
+        // xmlEnvio: o documento do BeltaroDMS; xmlRetorno: a resposta na forma genérica do integrador
+        void EnviarLoteRps(String url, X509Certificate2 certificado, String xmlEnvio, ref String xmlRetorno);
+        void ConsultarLoteRps(String url, X509Certificate2 certificado, String xmlEnvio, ref String xmlRetorno);
+        void ConsultarNfseRps(String url, X509Certificate2 certificado, String xmlEnvio, ref String xmlRetorno);
+        void ConsultarNfse(String url, X509Certificate2 certificado, String xmlEnvio, ref String xmlRetorno);
+        void CancelarNfse(String url, X509Certificate2 certificado, String xmlEnvio, ref String xmlRetorno);
     }
 }

@@ -36,6 +36,70 @@ namespace plugins
             homologacao = "http://200.201.194.78/WsNFe2/LoteRps.jws?wsdl";
         }
 
+        public void EnviarLoteRps(String url, X509Certificate2 certificado, String xmlEnvio, ref String xmlRetorno)
+        {
+            BeltaroEnviarLoteRpsEnvio envio = Desserializa<BeltaroEnviarLoteRpsEnvio>(RemoverTodosNamespaces(xmlEnvio));
+            if (!ValidaCampotpRetPisCofins(envio, ref xmlRetorno))
+                return;
+
+            String cnpj = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item;
+            //as tags sao removidas sem namespace, que volta a raiz antes do envio
+            String xml = removerTagTomador(RemoverTodosNamespaces(Serializa(ConverteEnviarLoteRpsEnvio(envio))));
+            if (FunGenericas.BuscaComplementosConfigurador(cnpj, "naoEnviarDescontoIncodicionado").Equals("sim", StringComparison.OrdinalIgnoreCase))
+                xml = removerTagsDesconto(xml, "DescontoIncondicionado");
+            if (FunGenericas.BuscaComplementosConfigurador(cnpj, "naoEnviarDescontoCodicionado").Equals("sim", StringComparison.OrdinalIgnoreCase))
+                xml = removerTagsDesconto(xml, "DescontoCondicionado");
+            xml = xml.Replace("<EnviarLoteRpsEnvio>", "<EnviarLoteRpsEnvio xmlns=\"" + NAMESPACE + "\">");
+
+            String resposta = TransmiteMensagem(url, certificado, "RecepcionarLoteRpsRequest", xml, cnpj);
+            xmlRetorno = Serializa(ConverteEnviarLoteRpsResposta(Desserializa<nfse_dsf_v203.EnviarLoteRpsResposta>(resposta)));
+        }
+
+        public void ConsultarLoteRps(String url, X509Certificate2 certificado, String xmlEnvio, ref String xmlRetorno)
+        {
+            BeltaroConsultarLoteRpsEnvio envio = Desserializa<BeltaroConsultarLoteRpsEnvio>(RemoverTodosNamespaces(xmlEnvio));
+            String cnpj = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item;
+            String resposta = TransmiteMensagem(url, certificado, "ConsultarLoteRpsRequest", Serializa(ConverteConsultarLoteRpsEnvio(envio)), cnpj);
+            xmlRetorno = Serializa(ConverteConsultarLoteRpsResposta(Desserializa<nfse_dsf_v203.ConsultarLoteRpsResposta>(resposta)));
+        }
+
+        public void ConsultarNfseRps(String url, X509Certificate2 certificado, String xmlEnvio, ref String xmlRetorno)
+        {
+            BeltaroConsultarNfseRpsEnvio envio = Desserializa<BeltaroConsultarNfseRpsEnvio>(RemoverTodosNamespaces(xmlEnvio));
+            String cnpj = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item;
+            String resposta = TransmiteMensagem(url, certificado, "ConsultarNfsePorRpsRequest", Serializa(ConverteConsultarNfseRpsEnvio(envio)), cnpj);
+            if (resposta.Contains("<CompNfse>"))
+                xmlRetorno = "<ConsultarNfseRpsResposta xmlns=\"" + NAMESPACE + "\">" + MontaCompNfse(resposta, cnpj) + "</ConsultarNfseRpsResposta>";
+            else
+                xmlRetorno = "<ConsultarNfseRpsResposta xmlns=\"" + NAMESPACE + "\"><ListaMensagemRetorno>" + montaMensagemRetorno(resposta, cnpj) + "</ListaMensagemRetorno></ConsultarNfseRpsResposta>";
+        }
+
+        public void ConsultarNfse(String url, X509Certificate2 certificado, String xmlEnvio, ref String xmlRetorno)
+        {
+            BeltaroConsultarNfseEnvio envio = Desserializa<BeltaroConsultarNfseEnvio>(RemoverTodosNamespaces(xmlEnvio));
+            String cnpj = envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item;
+            String resposta = TransmiteMensagem(url, certificado, "ConsultarNfsePorFaixaRequest", Serializa(ConverteConsultarNfseEnvio(envio)), cnpj);
+            xmlRetorno = Serializa(ConverteConsultarNfseResposta(Desserializa<nfse_dsf_v203.ConsultarNfseFaixaResposta>(resposta)));
+        }
+
+        public void CancelarNfse(String url, X509Certificate2 certificado, String xmlEnvio, ref String xmlRetorno)
+        {
+            BeltaroCancelarNfseEnvio envio = Desserializa<BeltaroCancelarNfseEnvio>(RemoverTodosNamespaces(xmlEnvio));
+            String cnpj = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
+            String resposta = TransmiteMensagem(url, certificado, "CancelarNfseRequest", Serializa(ConverteCancelarNfseEnvio(envio)), cnpj);
+            if (resposta.Contains("<RetCancelamento>"))
+            {
+                xmlRetorno = TrataRespostaCancelarNfse(resposta, cnpj);
+                return;
+            }
+            XmlDocument doc = new XmlDocument();
+            doc.XmlResolver = null;
+            doc.LoadXml(resposta);
+            String mensagens;
+            ConverteListaMensagemRetorno(doc.GetElementsByTagName("MensagemRetorno", "*"), out mensagens);
+            xmlRetorno = "<CancelarNfseResposta xmlns=\"" + NAMESPACE + "\"><ListaMensagemRetorno>" + mensagens + "</ListaMensagemRetorno></CancelarNfseResposta>";
+        }
+
 
         private static bool ValidaCertificado(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
@@ -657,7 +721,7 @@ namespace plugins
                     dadosServicoDest.ResponsavelRetencaoSpecified = false;
                 }
 
-                dadosServicoDest.ItemListaServico = dadosServicoOrig.ItemListaServico.ToString();
+                dadosServicoDest.ItemListaServico = dadosServicoOrig.ItemListaServico.ToString().Substring(4).Insert(2, ".");
                 dadosServicoDest.CodigoCnaeSpecified = dadosServicoOrig.CodigoCnaeSpecified;
                 dadosServicoDest.CodigoCnae = dadosServicoOrig.CodigoCnae;
                 dadosServicoDest.CodigoTributacaoMunicipio = dadosServicoOrig.CodigoTributacaoMunicipio;
@@ -698,7 +762,7 @@ namespace plugins
                     declaracaoDest.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = declaracaoOrig.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_dsf_v203.ItemChoiceType.Cpf ? nfsetipos.ItemChoiceType.Cpf : nfsetipos.ItemChoiceType.Cnpj;
                     declaracaoDest.Tomador.IdentificacaoTomador.CpfCnpj.Item = declaracaoOrig.Tomador.IdentificacaoTomador.CpfCnpj.Item;
                 }
-                declaracaoDest.Tomador.IdentificacaoTomador.InscricaoMunicipal = declaracaoOrig.Tomador.IdentificacaoTomador.InscricaoMunicipal;
+                declaracaoDest.Tomador.IdentificacaoTomador.InscricaoMunicipal = declaracaoOrig.Tomador.IdentificacaoTomador?.InscricaoMunicipal;
                 declaracaoDest.Tomador.RazaoSocial = declaracaoOrig.Tomador.RazaoSocial;
                 if (declaracaoOrig.Tomador.Endereco != null)
                 {
@@ -1398,6 +1462,7 @@ namespace plugins
                 reqFatura.ClientCertificates.Add(certificado);
             }
 
+            reqFatura.Timeout = BuscaComplementoTimeout(cnpjPrestador, reqFatura.Timeout);
             reqFatura.Method = "POST";
             reqFatura.ContentType = "text/xml;charset=UTF-8";
 
@@ -1423,6 +1488,19 @@ namespace plugins
                 Log.WriteLine("WebException: " + webExcp.Message);
             }
             return resp;
+        }
+
+        //envia a mensagem com o cabecalho e devolve o outputXML da resposta
+        private String TransmiteMensagem(String url, X509Certificate2 certificado, String operacao, String mensagem, String cnpj)
+        {
+            String xml = "<nfseCabecMsg><![CDATA[" + CABECALHO + "]]></nfseCabecMsg>"
+                + "<nfseDadosMsg><![CDATA[" + mensagem + "]]></nfseDadosMsg>";
+            XmlDocument doc = new XmlDocument();
+            doc.XmlResolver = null;
+            doc.LoadXml(Transmite(url, certificado, operacao, xml, cnpj));
+            String resposta = doc.GetElementsByTagName("outputXML", "*")[0].InnerText;
+            Log.WriteLine("Resposta recebida\r\n" + resposta);
+            return resposta;
         }
 
         private int BuscaComplementoTimeout(string cnpj, int timeOutProxy)
@@ -1463,7 +1541,7 @@ namespace plugins
                 XmlNode noRazaoSocial     = xmlDocRemTomador.SelectSingleNode("//Tomador/RazaoSocial");
                 XmlNode noCpfCnpj         = xmlDocRemTomador.SelectSingleNode("//Tomador/IdentificacaoTomador/CpfCnpj");
 
-                if(noCpfCnpj.InnerText.Equals("00000000000") || noRazaoSocial.InnerText.Equals("CONSUMIDOR", StringComparison.OrdinalIgnoreCase))
+                if(noCpfCnpj?.InnerText == "00000000000" || String.Equals(noRazaoSocial?.InnerText, "CONSUMIDOR", StringComparison.OrdinalIgnoreCase))
                 {
                     XmlNode noPai = noTomador.ParentNode;
                     noPai.RemoveChild(noTomador);
@@ -1585,6 +1663,21 @@ namespace plugins
             string result = Environment.NewLine + xmlAux.ToString(SaveOptions.DisableFormatting);
 
             return result;
+        }
+
+        private String Serializa(object mensagem)
+        {
+            XmlSerializerNamespaces namespaces = new XmlSerializerNamespaces();
+            namespaces.Add("", NAMESPACE);
+            StringWriter sw = new StringWriter();
+            using (XmlWriter writer = XmlWriter.Create(sw, new XmlWriterSettings { OmitXmlDeclaration = true }))
+                new XmlSerializer(mensagem.GetType(), NAMESPACE).Serialize(writer, mensagem, namespaces);
+            return sw.ToString();
+        }
+
+        private T Desserializa<T>(String xml)
+        {
+            return (T)new XmlSerializer(typeof(T)).Deserialize(new StringReader(xml));
         }
     }
 }
