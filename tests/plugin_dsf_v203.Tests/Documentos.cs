@@ -5,12 +5,12 @@ using nfsecomum;
 
 namespace plugins.testes
 {
-    // Documentos do BeltaroDMS dos testes: o lote de lote.xml, lido como o plug-in o lê
+    // Documentos do BeltaroDMS dos testes: o lote da amostra do exemplo (copiado como lote.xml), lido como o plug-in o lê
     internal static class Documentos
     {
         public static BeltaroEnviarLoteRpsEnvio Lote(String cnpj)
         {
-            String xml = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "lote.xml")).Replace("11111111000111", cnpj);
+            String xml = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "lote.xml")).Replace("11222333000181", cnpj);
             return (BeltaroEnviarLoteRpsEnvio)new XmlSerializer(typeof(BeltaroEnviarLoteRpsEnvio)).Deserialize(new StringReader(new plugin_dsf_v203().RemoverTodosNamespaces(xml)));
         }
 
