@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Xml.Serialization;
 using nfsecomum;
 using Xunit;
 using nfse_dsf_v203;
@@ -100,6 +102,24 @@ namespace plugins.testes
             String resposta = "";
             Assert.False(plugin_dsf_v203.ValidaCampotpRetPisCofins(lote, ref resposta));
             Assert.Contains("<Codigo>E99</Codigo>", resposta);
+
+            //vale também para um RPS que não o primeiro
+            lote = Documentos.LoteDeDoisRps("11111111000111");
+            lote.EnviarLoteRpsEnvio.LoteRps.ListaRps[1].InfDeclaracaoPrestacaoServico.Servico.tpRetPisCofins = null;
+            Assert.False(plugin_dsf_v203.ValidaCampotpRetPisCofins(lote, ref resposta));
+        }
+
+        [Fact]
+        public void RespostaSemCodigoPais_EnderecosSemPais()
+        {
+            String xml = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse><CompNfse><Nfse><InfNfse><Numero>1</Numero>"
+                + "<PrestadorServico><Endereco><Uf>SP</Uf><Cep>13010000</Cep></Endereco></PrestadorServico><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico>"
+                + "<Rps><IdentificacaoRps><Numero>1</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps></Rps><Tomador><Endereco><Uf>SP</Uf><Cep>13010000</Cep></Endereco></Tomador>"
+                + "</InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ListaNfse></ConsultarLoteRpsResposta>";
+            ConsultarLoteRpsResposta resposta = (ConsultarLoteRpsResposta)new XmlSerializer(typeof(ConsultarLoteRpsResposta)).Deserialize(new StringReader(xml));
+            nfsetipos.tcInfNfse nfse = ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)plugin.ConverteConsultarLoteRpsResposta(resposta).Item).CompNfse[0].Nfse.InfNfse;
+            Assert.False(nfse.EnderecoPrestadorServico.CodigoPaisSpecified);
+            Assert.False(nfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPaisSpecified);
         }
 
         [Theory]

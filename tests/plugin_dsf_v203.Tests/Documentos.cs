@@ -26,6 +26,17 @@ namespace plugins.testes
             return lote;
         }
 
+        // Lote de dois RPS: o segundo, de número 2, é cópia do primeiro
+        public static BeltaroEnviarLoteRpsEnvio LoteDeDoisRps(String cnpj)
+        {
+            BeltaroEnviarLoteRpsEnvio lote = Lote(cnpj);
+            nfsetipos.tcDeclaracaoPrestacaoServico segundo = Lote(cnpj).EnviarLoteRpsEnvio.LoteRps.ListaRps[0];
+            segundo.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero = "2";
+            lote.EnviarLoteRpsEnvio.LoteRps.ListaRps = new[] { lote.EnviarLoteRpsEnvio.LoteRps.ListaRps[0], segundo };
+            lote.EnviarLoteRpsEnvio.LoteRps.QuantidadeRps = 2;
+            return lote;
+        }
+
         public static String Xml(object documento)
         {
             StringWriter sw = new StringWriter();

@@ -127,16 +127,40 @@ namespace plugins.testes
             Assert.Contains("<Codigo>E92</Codigo>", ConsultaRps("2"));
         }
 
-        [Fact]
-        public void ConsultarNfse_DevolveAsNfseDaFaixa()
+        private String ConsultaFaixa()
         {
-            Envia(Documentos.Lote(PRESTADOR));
             String retorno = "";
             plugin.ConsultarNfse(url, null, "<BeltaroConsultarNfseEnvio><ConsultarNfseFaixaEnvio>" + Prestador(PRESTADOR)
                 + "<Faixa><NumeroNfseInicial>202600000000001</NumeroNfseInicial><NumeroNfseFinal>202600000000009</NumeroNfseFinal></Faixa><Pagina>1</Pagina>"
                 + "</ConsultarNfseFaixaEnvio></BeltaroConsultarNfseEnvio>", ref retorno);
+            return retorno;
+        }
+
+        // Os números das NFS-e de uma resposta
+        private static String[] Numeros(String xml)
+        {
+            return XElement.Parse(xml).Descendants().Where(e => e.Name.LocalName == "InfNfse").Select(e => e.Elements().First().Value).ToArray();
+        }
+
+        [Fact]
+        public void ConsultarNfse_DevolveAsNfseDaFaixa()
+        {
+            Envia(Documentos.Lote(PRESTADOR));
+            String retorno = ConsultaFaixa();
             Assert.Equal("1", Valor(retorno, "Numero"));
             Assert.Equal("SP", Valor(retorno, "OrgaoGerador").Substring(7));
+        }
+
+        [Fact]
+        public void LoteDeDoisRps_AsConsultasDevolvemAsDuasNfse()
+        {
+            BeltaroEnviarLoteRpsEnvio lote = Documentos.LoteDeDoisRps(PRESTADOR);
+            //o segundo tomador é um consumidor sem documento, com endereço sem CEP
+            nfsetipos.tcDadosTomador tomador = lote.EnviarLoteRpsEnvio.LoteRps.ListaRps[1].InfDeclaracaoPrestacaoServico.Tomador;
+            tomador.IdentificacaoTomador = null;
+            tomador.Endereco.Cep = null;
+            Assert.Equal(new[] { "1", "2" }, Numeros(EnviaEConsulta(lote)));
+            Assert.Equal(new[] { "1", "2" }, Numeros(ConsultaFaixa()));
         }
 
         [Fact]

@@ -425,15 +425,18 @@ namespace plugins
             else if (orig.Item.GetType() == typeof(nfse_dsf_v203.ConsultarLoteRpsRespostaListaNfse))
             {
                 dest.Item = new nfsetipos.ConsultarLoteRpsRespostaListaNfse();
-                nfsetipos.tcCompNfse[] listaNfse = new nfsetipos.tcCompNfse[1];
-                listaNfse[0] = new nfsetipos.tcCompNfse();
                 nfse_dsf_v203.ConsultarLoteRpsRespostaListaNfse aux = (nfse_dsf_v203.ConsultarLoteRpsRespostaListaNfse)orig.Item;
-                listaNfse[0].Nfse = new nfsetipos.tcNfse();
-                listaNfse[0].Nfse.versao = "2.03";
-                listaNfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                nfse_dsf_v203.tcInfNfse nfseOrig = aux.CompNfse[0].Nfse.InfNfse;
-                nfsetipos.tcInfNfse nfseDest = listaNfse[0].Nfse.InfNfse;
-                ConverteNfse(nfseOrig, nfseDest);
+                nfsetipos.tcCompNfse[] listaNfse = new nfsetipos.tcCompNfse[aux.CompNfse.Length];
+                for (int i = 0; i < aux.CompNfse.Length; i++)
+                {
+                    listaNfse[i] = new nfsetipos.tcCompNfse();
+                    listaNfse[i].Nfse = new nfsetipos.tcNfse();
+                    listaNfse[i].Nfse.versao = "2.03";
+                    listaNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                    nfse_dsf_v203.tcInfNfse nfseOrig = aux.CompNfse[i].Nfse.InfNfse;
+                    nfsetipos.tcInfNfse nfseDest = listaNfse[i].Nfse.InfNfse;
+                    ConverteNfse(nfseOrig, nfseDest);
+                }
                 ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)dest.Item).CompNfse = listaNfse;
             }
             return dest;
@@ -488,15 +491,18 @@ namespace plugins
             if (orig.Item.GetType() == typeof(nfse_dsf_v203.ConsultarNfseFaixaRespostaListaNfse))
             {
                 dest.Item = new nfsetipos.ConsultarNfseFaixaRespostaListaNfse();
-                nfsetipos.tcCompNfse[] CompNfse = new nfsetipos.tcCompNfse[1];
-                CompNfse[0] = new nfsetipos.tcCompNfse();
                 nfse_dsf_v203.ConsultarNfseFaixaRespostaListaNfse aux = (nfse_dsf_v203.ConsultarNfseFaixaRespostaListaNfse)orig.Item;
-                CompNfse[0].Nfse = new nfsetipos.tcNfse();
-                CompNfse[0].Nfse.versao = "2.03";
-                CompNfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                nfse_dsf_v203.tcInfNfse nfseOrig = aux.CompNfse[0].Nfse.InfNfse;
-                nfsetipos.tcInfNfse nfseDest = CompNfse[0].Nfse.InfNfse;
-                ConverteNfse(nfseOrig, nfseDest);
+                nfsetipos.tcCompNfse[] CompNfse = new nfsetipos.tcCompNfse[aux.CompNfse.Length];
+                for (int i = 0; i < aux.CompNfse.Length; i++)
+                {
+                    CompNfse[i] = new nfsetipos.tcCompNfse();
+                    CompNfse[i].Nfse = new nfsetipos.tcNfse();
+                    CompNfse[i].Nfse.versao = "2.03";
+                    CompNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                    nfse_dsf_v203.tcInfNfse nfseOrig = aux.CompNfse[i].Nfse.InfNfse;
+                    nfsetipos.tcInfNfse nfseDest = CompNfse[i].Nfse.InfNfse;
+                    ConverteNfse(nfseOrig, nfseDest);
+                }
                 ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)dest.Item).CompNfse = CompNfse;
             }
             return dest;
@@ -637,8 +643,8 @@ namespace plugins
                 nfseDest.EnderecoPrestadorServico.CodigoMunicipioSpecified = nfseOrig.PrestadorServico.Endereco.CodigoMunicipioSpecified;
                 nfseDest.EnderecoPrestadorServico.CodigoMunicipio = nfseOrig.PrestadorServico.Endereco.CodigoMunicipio;
                 nfseDest.EnderecoPrestadorServico.Uf = nfseOrig.PrestadorServico.Endereco.Uf.ToString();
-                nfseDest.EnderecoPrestadorServico.CodigoPais = int.Parse(nfseOrig.PrestadorServico.Endereco.CodigoPais);
-                if (!string.IsNullOrEmpty(nfseDest.EnderecoPrestadorServico.CodigoPais.ToString()))
+                nfseDest.EnderecoPrestadorServico.CodigoPais = String.IsNullOrEmpty(nfseOrig.PrestadorServico.Endereco.CodigoPais) ? 0 : int.Parse(nfseOrig.PrestadorServico.Endereco.CodigoPais);
+                if (!string.IsNullOrEmpty(nfseOrig.PrestadorServico.Endereco.CodigoPais))
                     nfseDest.EnderecoPrestadorServico.CodigoPaisSpecified = true;
                 else
                     nfseDest.EnderecoPrestadorServico.CodigoPaisSpecified = false;
@@ -757,7 +763,7 @@ namespace plugins
                     declaracaoDest.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = nfsetipos.ItemChoiceType.Cpf;
                     declaracaoDest.Tomador.IdentificacaoTomador.CpfCnpj.Item = declaracaoOrig.Tomador.NifTomador;
                 }
-                else
+                else if (declaracaoOrig.Tomador.IdentificacaoTomador?.CpfCnpj != null)
                 {
                     declaracaoDest.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = declaracaoOrig.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_dsf_v203.ItemChoiceType.Cpf ? nfsetipos.ItemChoiceType.Cpf : nfsetipos.ItemChoiceType.Cnpj;
                     declaracaoDest.Tomador.IdentificacaoTomador.CpfCnpj.Item = declaracaoOrig.Tomador.IdentificacaoTomador.CpfCnpj.Item;
@@ -774,9 +780,9 @@ namespace plugins
                     declaracaoDest.Tomador.Endereco.CodigoMunicipioSpecified = declaracaoOrig.Tomador.Endereco.CodigoMunicipioSpecified;
                     declaracaoDest.Tomador.Endereco.CodigoMunicipio = declaracaoOrig.Tomador.Endereco.CodigoMunicipio;
                     declaracaoDest.Tomador.Endereco.Uf = declaracaoOrig.Tomador.Endereco.Uf.ToString();
-                    declaracaoDest.Tomador.Endereco.CodigoPais = int.Parse(declaracaoOrig.Tomador.Endereco.CodigoPais);
-                    declaracaoDest.Tomador.Endereco.CodigoPaisSpecified = !String.IsNullOrEmpty(declaracaoDest.Tomador.Endereco.CodigoPais.ToString());
-                    declaracaoDest.Tomador.Endereco.Cep = declaracaoOrig.Tomador.Endereco.Cep.ToString();
+                    declaracaoDest.Tomador.Endereco.CodigoPais = String.IsNullOrEmpty(declaracaoOrig.Tomador.Endereco.CodigoPais) ? 0 : int.Parse(declaracaoOrig.Tomador.Endereco.CodigoPais);
+                    declaracaoDest.Tomador.Endereco.CodigoPaisSpecified = !String.IsNullOrEmpty(declaracaoOrig.Tomador.Endereco.CodigoPais);
+                    declaracaoDest.Tomador.Endereco.Cep = declaracaoOrig.Tomador.Endereco.Cep;
                 }
                 if (declaracaoOrig.Tomador.Contato != null)
                 {
@@ -1618,7 +1624,7 @@ namespace plugins
             var data2 = data.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps;
             var data3 = data.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
             
-            if(string.IsNullOrEmpty(data3.Servico.tpRetPisCofins))
+            if(data.LoteRps.ListaRps.Any(rps => string.IsNullOrEmpty(rps.InfDeclaracaoPrestacaoServico.Servico.tpRetPisCofins)))
             {
                 resposta = RetornoErrotpRetPisCofins();
                 return false;
