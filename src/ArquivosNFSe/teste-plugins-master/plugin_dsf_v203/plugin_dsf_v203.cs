@@ -233,7 +233,7 @@ namespace plugins
                 //Em caso de iss retido envia-se o responsavel 1 (Tomador do serviço).
                 if (dadosServicoDest.IssRetido == 1)
                 {
-                    dadosServicoDest.ResponsavelRetencao = 1;
+                    dadosServicoDest.ResponsavelRetencao = TOMADOR;
                     dadosServicoDest.ResponsavelRetencaoSpecified = true;
                 }
                 else
@@ -719,7 +719,7 @@ namespace plugins
                 dadosServicoDest.IssRetido = dadosServicoOrig.IssRetido;
                 if (dadosServicoDest.IssRetido == 1)
                 {
-                    dadosServicoDest.ResponsavelRetencao = 1;
+                    dadosServicoDest.ResponsavelRetencao = TOMADOR;
                     dadosServicoDest.ResponsavelRetencaoSpecified = true;
                 }
                 else
