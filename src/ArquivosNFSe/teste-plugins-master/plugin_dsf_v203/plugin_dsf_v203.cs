@@ -221,9 +221,9 @@ namespace plugins
 
                 if (!retemPis)
                 {
-                    valoresDest.ValorPis = new decimal(0, 0, 0, false, 2);
+                    valoresDest.ValorPis = 0.00m;
                     valoresDest.ValorPisSpecified = false;
-                    valoresDest.ValorCofins = new decimal(0, 0, 0, false, 2); ;
+                    valoresDest.ValorCofins = 0.00m;
                     valoresDest.ValorCofinsSpecified = false;
                 }
 
@@ -278,7 +278,7 @@ namespace plugins
                 //definição do município de prestação do serviço
 
                 dadosServicoDest.CodigoMunicipio = dadosServicoOrig.CodigoMunicipio;
-                dadosServicoDest.CodigoPais = dadosServicoOrig.CodigoPais; ;
+                dadosServicoDest.CodigoPais = dadosServicoOrig.CodigoPais;
                 dadosServicoDest.ExigibilidadeISS = dadosServicoOrig.ExigibilidadeISS;
                 dadosServicoDest.MunicipioIncidenciaSpecified = false;
 
@@ -885,7 +885,6 @@ namespace plugins
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.LoadXml(resp);
-                XmlNodeList xmlResp = doc.GetElementsByTagName("CancelarNfseResposta", "*");
                 XmlNodeList InscMunicipalPrest = doc.GetElementsByTagName("InscricaoMunicipal", "*");
                 XmlNodeList dataHora = doc.GetElementsByTagName("DataHora", "*");
                 XmlNodeList numeroNfse = doc.GetElementsByTagName("Numero", "*");
@@ -1447,7 +1446,7 @@ namespace plugins
                              "<soapenv:Header/>" +
                              "<soapenv:Body>" +
                                 "<nfse:" + operacao + ">" +
-                                "" + xml + "" +
+                                xml +
                                 "</nfse:" + operacao + ">" +
                              "</soapenv:Body>" +
                             "</soapenv:Envelope>";
@@ -1591,8 +1590,7 @@ namespace plugins
 
         private decimal DivideAliquotaPor100(decimal valor)
         {
-            decimal x = valor;
-            return x / 100;
+            return valor / 100;
         }
 
         private static bool DeveReterPisCofins(nfsetipos.tcInfDeclaracaoPrestacaoServico declaracaoOrig)
@@ -1621,8 +1619,6 @@ namespace plugins
         public static bool ValidaCampotpRetPisCofins(BeltaroEnviarLoteRpsEnvio envio, ref string resposta)
         {
             var data = envio.EnviarLoteRpsEnvio;
-            var data2 = data.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps;
-            var data3 = data.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
             
             if(data.LoteRps.ListaRps.Any(rps => string.IsNullOrEmpty(rps.InfDeclaracaoPrestacaoServico.Servico.tpRetPisCofins)))
             {
