@@ -492,18 +492,18 @@ namespace plugins
             {
                 dest.Item = new nfsetipos.ConsultarNfseFaixaRespostaListaNfse();
                 nfse_dsf_v203.ConsultarNfseFaixaRespostaListaNfse aux = (nfse_dsf_v203.ConsultarNfseFaixaRespostaListaNfse)orig.Item;
-                nfsetipos.tcCompNfse[] CompNfse = new nfsetipos.tcCompNfse[aux.CompNfse.Length];
+                nfsetipos.tcCompNfse[] listaNfse = new nfsetipos.tcCompNfse[aux.CompNfse.Length];
                 for (int i = 0; i < aux.CompNfse.Length; i++)
                 {
-                    CompNfse[i] = new nfsetipos.tcCompNfse();
-                    CompNfse[i].Nfse = new nfsetipos.tcNfse();
-                    CompNfse[i].Nfse.versao = "2.03";
-                    CompNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                    listaNfse[i] = new nfsetipos.tcCompNfse();
+                    listaNfse[i].Nfse = new nfsetipos.tcNfse();
+                    listaNfse[i].Nfse.versao = "2.03";
+                    listaNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
                     nfse_dsf_v203.tcInfNfse nfseOrig = aux.CompNfse[i].Nfse.InfNfse;
-                    nfsetipos.tcInfNfse nfseDest = CompNfse[i].Nfse.InfNfse;
+                    nfsetipos.tcInfNfse nfseDest = listaNfse[i].Nfse.InfNfse;
                     ConverteNfse(nfseOrig, nfseDest);
                 }
-                ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)dest.Item).CompNfse = CompNfse;
+                ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)dest.Item).CompNfse = listaNfse;
             }
             return dest;
         }
@@ -843,31 +843,31 @@ namespace plugins
 
             XmlNodeList ListaDadosRps = xmlDoc.GetElementsByTagName("IdentificacaoRps");
             XmlNodeList ListaDadosCompetencia = xmlDoc.GetElementsByTagName("InfDeclaracaoPrestacaoServico");
-            String rpsNumeroRps = ListaDadosRps[0].ChildNodes[0].InnerText;
-            String rpsSerieRps = ListaDadosRps[0].ChildNodes[1].InnerText;
-            String rpsTipoRps = (ListaDadosRps[0].ChildNodes[2].InnerText.Equals("0", StringComparison.OrdinalIgnoreCase)) ? "1" : ListaDadosRps[0].ChildNodes[2].InnerText;
-            String competenciaCompetencia = ListaDadosCompetencia[0].ChildNodes[1].InnerText;
-            XmlNodeList ListaDadosNota = xmlDoc.GetElementsByTagName("DataEmissao", "*");
-            XmlNodeList DadosDesc = xmlDoc.GetElementsByTagName("CodigoVerificacao", "*");
+            String numeroRps = ListaDadosRps[0].ChildNodes[0].InnerText;
+            String serieRps = ListaDadosRps[0].ChildNodes[1].InnerText;
+            String tipoRps = (ListaDadosRps[0].ChildNodes[2].InnerText.Equals("0", StringComparison.OrdinalIgnoreCase)) ? "1" : ListaDadosRps[0].ChildNodes[2].InnerText;
+            String competencia = ListaDadosCompetencia[0].ChildNodes[1].InnerText;
+            XmlNodeList ListaDataEmissao = xmlDoc.GetElementsByTagName("DataEmissao", "*");
+            XmlNodeList ListaCodigoVerificacao = xmlDoc.GetElementsByTagName("CodigoVerificacao", "*");
 
             return "<CompNfse>"
                 + "<Nfse>"
             + "<InfNfse>"
             + "<Numero>" + numNota + "</Numero>"
-            + "<CodigoVerificacao>" + DadosDesc[0].InnerText + "</CodigoVerificacao>"
-            + "<DataEmissao>" + ListaDadosNota[0].InnerText + "</DataEmissao>"
+            + "<CodigoVerificacao>" + ListaCodigoVerificacao[0].InnerText + "</CodigoVerificacao>"
+            + "<DataEmissao>" + ListaDataEmissao[0].InnerText + "</DataEmissao>"
             + "<DeclaracaoPrestacaoServico>"
             + "<InfDeclaracaoPrestacaoServico>"
             + "<Rps>"
             + "<IdentificacaoRps>"
-            + "<Numero>" + rpsNumeroRps + "</Numero>"
-            + "<Serie>" + rpsSerieRps + "</Serie>"
-            + "<Tipo>" + rpsTipoRps + "</Tipo>" 
+            + "<Numero>" + numeroRps + "</Numero>"
+            + "<Serie>" + serieRps + "</Serie>"
+            + "<Tipo>" + tipoRps + "</Tipo>" 
             + "</IdentificacaoRps>"
-            + "<DataEmissao>" + competenciaCompetencia + "T00:00:00</DataEmissao>"
+            + "<DataEmissao>" + competencia + "T00:00:00</DataEmissao>"
             + " <Status>0</Status>"
             + "</Rps>"
-            + "<Competencia>" + competenciaCompetencia + "T00:00:00</Competencia>"
+            + "<Competencia>" + competencia + "T00:00:00</Competencia>"
             + "<OptanteSimplesNacional>2</OptanteSimplesNacional>"
             + "<IncentivoFiscal>2</IncentivoFiscal>"
             + "</InfDeclaracaoPrestacaoServico>" 
@@ -1459,23 +1459,23 @@ namespace plugins
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidaCertificado);
             }
 
-            HttpWebRequest reqFatura = (HttpWebRequest)HttpWebRequest.Create(url);
+            HttpWebRequest requisicao = (HttpWebRequest)HttpWebRequest.Create(url);
 
             if (url.StartsWith("https"))
             {
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidaCertificado);
-                reqFatura.ClientCertificates.Add(certificado);
+                requisicao.ClientCertificates.Add(certificado);
             }
 
-            reqFatura.Timeout = BuscaComplementoTimeout(cnpjPrestador, reqFatura.Timeout);
-            reqFatura.Method = "POST";
-            reqFatura.ContentType = "text/xml;charset=UTF-8";
+            requisicao.Timeout = BuscaComplementoTimeout(cnpjPrestador, requisicao.Timeout);
+            requisicao.Method = "POST";
+            requisicao.ContentType = "text/xml;charset=UTF-8";
 
             UTF8Encoding encoding = new UTF8Encoding();
             Byte[] bytes = encoding.GetBytes(soapEnv);
 
-            reqFatura.ContentLength = bytes.Length;
-            System.IO.Stream os = reqFatura.GetRequestStream();
+            requisicao.ContentLength = bytes.Length;
+            System.IO.Stream os = requisicao.GetRequestStream();
             os.Write(bytes, 0, bytes.Length);
             os.Close();
 
@@ -1483,7 +1483,7 @@ namespace plugins
 
             try
             {
-                WebResponse webResponse = reqFatura.GetResponse();
+                WebResponse webResponse = requisicao.GetResponse();
                 System.IO.StreamReader sr = new System.IO.StreamReader(webResponse.GetResponseStream());
                 resp = sr.ReadToEnd();
                 sr.Close();
@@ -1566,21 +1566,21 @@ namespace plugins
         {
             try
             {
-                XmlDocument xmlDocRemTomador = new XmlDocument();
-                xmlDocRemTomador.XmlResolver = null;
-                xmlDocRemTomador.LoadXml(xmlEnvio);
+                XmlDocument xmlDocRemDesconto = new XmlDocument();
+                xmlDocRemDesconto.XmlResolver = null;
+                xmlDocRemDesconto.LoadXml(xmlEnvio);
 
-                XmlNode noDescontoIncondicionado = xmlDocRemTomador.SelectSingleNode("//Valores/" + tag);
+                XmlNode noDesconto = xmlDocRemDesconto.SelectSingleNode("//Valores/" + tag);
 
-                if ((noDescontoIncondicionado != null) && (noDescontoIncondicionado.InnerText.Equals("0.00")))
+                if ((noDesconto != null) && (noDesconto.InnerText.Equals("0.00")))
                 {
-                    XmlNode noPai = noDescontoIncondicionado.ParentNode;
-                    noPai.RemoveChild(noDescontoIncondicionado);
+                    XmlNode noPai = noDesconto.ParentNode;
+                    noPai.RemoveChild(noDesconto);
                     Log.WriteLine(tag + " removido");
-                    return xmlDocRemTomador.OuterXml;
+                    return xmlDocRemDesconto.OuterXml;
                 }
                 Log.WriteLine(tag + " não removido ou não contêm na nota para remover");
-                return xmlDocRemTomador.OuterXml;
+                return xmlDocRemDesconto.OuterXml;
             }
             catch (Exception ex)
             {
