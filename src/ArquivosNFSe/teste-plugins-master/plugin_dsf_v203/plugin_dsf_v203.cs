@@ -426,17 +426,7 @@ namespace plugins
             {
                 dest.Item = new nfsetipos.ConsultarLoteRpsRespostaListaNfse();
                 nfse_dsf_v203.ConsultarLoteRpsRespostaListaNfse aux = (nfse_dsf_v203.ConsultarLoteRpsRespostaListaNfse)orig.Item;
-                nfsetipos.tcCompNfse[] listaNfse = new nfsetipos.tcCompNfse[aux.CompNfse.Length];
-                for (int i = 0; i < aux.CompNfse.Length; i++)
-                {
-                    listaNfse[i] = new nfsetipos.tcCompNfse();
-                    listaNfse[i].Nfse = new nfsetipos.tcNfse();
-                    listaNfse[i].Nfse.versao = "2.03";
-                    listaNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                    nfse_dsf_v203.tcInfNfse nfseOrig = aux.CompNfse[i].Nfse.InfNfse;
-                    nfsetipos.tcInfNfse nfseDest = listaNfse[i].Nfse.InfNfse;
-                    ConverteNfse(nfseOrig, nfseDest);
-                }
+                nfsetipos.tcCompNfse[] listaNfse = ConverteListaNfse(aux.CompNfse);
                 ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)dest.Item).CompNfse = listaNfse;
             }
             return dest;
@@ -492,17 +482,7 @@ namespace plugins
             {
                 dest.Item = new nfsetipos.ConsultarNfseFaixaRespostaListaNfse();
                 nfse_dsf_v203.ConsultarNfseFaixaRespostaListaNfse aux = (nfse_dsf_v203.ConsultarNfseFaixaRespostaListaNfse)orig.Item;
-                nfsetipos.tcCompNfse[] listaNfse = new nfsetipos.tcCompNfse[aux.CompNfse.Length];
-                for (int i = 0; i < aux.CompNfse.Length; i++)
-                {
-                    listaNfse[i] = new nfsetipos.tcCompNfse();
-                    listaNfse[i].Nfse = new nfsetipos.tcNfse();
-                    listaNfse[i].Nfse.versao = "2.03";
-                    listaNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                    nfse_dsf_v203.tcInfNfse nfseOrig = aux.CompNfse[i].Nfse.InfNfse;
-                    nfsetipos.tcInfNfse nfseDest = listaNfse[i].Nfse.InfNfse;
-                    ConverteNfse(nfseOrig, nfseDest);
-                }
+                nfsetipos.tcCompNfse[] listaNfse = ConverteListaNfse(aux.CompNfse);
                 ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)dest.Item).CompNfse = listaNfse;
             }
             return dest;
@@ -607,6 +587,21 @@ namespace plugins
                 dest.MensagemRetorno[i].Codigo = orig.MensagemRetorno[i].Codigo;
                 dest.MensagemRetorno[i].Mensagem = orig.MensagemRetorno[i].Mensagem;
             }
+        }
+
+        //converte todas as NFS-e da lista devolvida pela prefeitura
+        private nfsetipos.tcCompNfse[] ConverteListaNfse(nfse_dsf_v203.tcCompNfse[] orig)
+        {
+            nfsetipos.tcCompNfse[] listaNfse = new nfsetipos.tcCompNfse[orig.Length];
+            for (int i = 0; i < orig.Length; i++)
+            {
+                listaNfse[i] = new nfsetipos.tcCompNfse();
+                listaNfse[i].Nfse = new nfsetipos.tcNfse();
+                listaNfse[i].Nfse.versao = "2.03";
+                listaNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                ConverteNfse(orig[i].Nfse.InfNfse, listaNfse[i].Nfse.InfNfse);
+            }
+            return listaNfse;
         }
 
         private void ConverteNfse(nfse_dsf_v203.tcInfNfse nfseOrig, nfsetipos.tcInfNfse nfseDest)
