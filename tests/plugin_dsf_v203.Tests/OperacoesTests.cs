@@ -65,11 +65,11 @@ namespace plugins.testes
             return ConsultaLote(lote.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item, Valor(Envia(lote), "Protocolo"));
         }
 
-        private String ConsultaRps(String numero)
+        private String ConsultaRps(String numero, String serie = "A")
         {
             String retorno = "";
             plugin.ConsultarNfseRps(url, null, "<BeltaroConsultarNfseRpsEnvio><ConsultarNfseRpsEnvio><IdentificacaoRps><Numero>" + numero
-                + "</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps>" + Prestador(PRESTADOR) + "</ConsultarNfseRpsEnvio></BeltaroConsultarNfseRpsEnvio>", ref retorno);
+                + "</Numero><Serie>" + serie + "</Serie><Tipo>1</Tipo></IdentificacaoRps>" + Prestador(PRESTADOR) + "</ConsultarNfseRpsEnvio></BeltaroConsultarNfseRpsEnvio>", ref retorno);
             return retorno;
         }
 
@@ -101,6 +101,10 @@ namespace plugins.testes
             String retorno = Envia(Documentos.Lote(PRESTADOR));
             Assert.Equal("1", Valor(retorno, "Protocolo"));
             Assert.Equal("1", Valor(retorno, "NumeroLote"));
+
+            //sem o web service, a causa chega ao integrador
+            servico.Dispose();
+            Assert.Throws<WebException>(() => Envia(Documentos.Lote(PRESTADOR)));
         }
 
         [Fact]
@@ -125,6 +129,8 @@ namespace plugins.testes
             Assert.Contains("<NfseXml>", retorno);
 
             Assert.Contains("<Codigo>E92</Codigo>", ConsultaRps("2"));
+            //a mensagem do web service segue escapada
+            Assert.EndsWith("série A&B", Valor(ConsultaRps("2", "A&amp;B"), "Mensagem"));
         }
 
         private String ConsultaFaixa()
@@ -166,6 +172,8 @@ namespace plugins.testes
         [Fact]
         public void CancelarNfse_ConfirmaUmaVezSo()
         {
+            //a mensagem do web service segue escapada
+            Assert.StartsWith("NFS-e 1&2 ", Valor(Cancela("1&amp;2"), "Mensagem"));
             Envia(Documentos.Lote(PRESTADOR));
             String retorno = Cancela("202600000000001");
             Assert.Equal("00000000001", Valor(retorno, "Numero"));

@@ -6,6 +6,7 @@ using System.Xml.Linq;
 using System.Linq;
 using System.Collections.Generic;
 using System.Net.Security;
+using System.Security;
 using System.Text;
 using System.Security.Cryptography.X509Certificates;
 using nfsecomum;
@@ -803,8 +804,8 @@ namespace plugins
             foreach (XmlNode node in listadeerros)
             {
                 Codigo = (node.ChildNodes.Item(0) != null) ? node.ChildNodes.Item(0).InnerText : "";
-                Mensagem = (node.ChildNodes.Item(1) != null) ? node.ChildNodes.Item(1).InnerText : "";
-                Correcao = (node.ChildNodes.Item(2) != null) ? node.ChildNodes.Item(2).InnerText : "";
+                Mensagem = (node.ChildNodes.Item(1) != null) ? SecurityElement.Escape(node.ChildNodes.Item(1).InnerText) : "";
+                Correcao = (node.ChildNodes.Item(2) != null) ? SecurityElement.Escape(node.ChildNodes.Item(2).InnerText) : "";
                 if (Codigo.Trim().Equals(""))
                     Codigo = "E99";
                 if (Mensagem.Trim().Equals(""))
@@ -942,8 +943,8 @@ namespace plugins
             foreach (XmlNode node in listadeerros)
             {
                 Codigo = (node.ChildNodes.Item(0) != null) ? node.ChildNodes.Item(0).InnerText : "";
-                Mensagem = (node.ChildNodes.Item(1) != null) ? node.ChildNodes.Item(1).InnerText : "";
-                Correcao = (node.ChildNodes.Item(2) != null) ? node.ChildNodes.Item(2).InnerText : "";
+                Mensagem = (node.ChildNodes.Item(1) != null) ? SecurityElement.Escape(node.ChildNodes.Item(1).InnerText) : "";
+                Correcao = (node.ChildNodes.Item(2) != null) ? SecurityElement.Escape(node.ChildNodes.Item(2).InnerText) : "";
 
                 if (Correcao.Equals(""))
                     Correcao = "Verificar mensagem de erro e realizar a correção";
@@ -1486,6 +1487,8 @@ namespace plugins
             catch (WebException webExcp)
             {
                 Log.WriteLine("WebException: " + webExcp.Message);
+                webExcp.Response?.Close();
+                throw;
             }
             return resp;
         }
@@ -1553,7 +1556,8 @@ namespace plugins
             }
             catch(Exception ex)
             {
-                return ex.Message;
+                Log.WriteLine("ERRO removerTagTomador(): " + ex.Message);
+                return xmlEnvio;
             }           
         }
 
@@ -1579,7 +1583,8 @@ namespace plugins
             }
             catch (Exception ex)
             {
-                return ex.Message;
+                Log.WriteLine("ERRO removerTagsDesconto(): " + ex.Message);
+                return xmlEnvio;
             }
         }
 
